@@ -179,14 +179,14 @@ public sealed class AccountFlow(
     {
         var items = new List<ActionItem>
         {
-            new("VPN и серверы", SelectVpn, Group: "Подключение"),
+            new("VPN и серверы", SelectVpn, Section: "Подключение"),
             new("VPN для роутера", LoadRouter),
-            new("Личный кабинет", Refresh, Group: "Аккаунт"),
+            new("Личный кабинет", Refresh, Section: "Аккаунт"),
             new("Моя семья", LoadFamily),
             new("Устройства", LoadDevices),
             new("Почта и пароль", ShowSettings),
             new("Привязка Telegram", ShowTelegramLink),
-            new("Тарифы и промокоды", () => LoadTariffs(false), Group: "Подписка и оплата"),
+            new("Тарифы и промокоды", () => LoadTariffs(false), Section: "Подписка и оплата"),
             new("Баланс и автопродление", LoadWallet),
             new("Бонусы", LoadBonuses),
             new("История оплат", LoadPayments),
@@ -194,7 +194,7 @@ public sealed class AccountFlow(
             new("Реферальная программа", LoadReferrals),
             new("Уведомления", () => Run("Загружаем настройки…",
                 async ct => ShowNotifications(await api.GetNotificationsAsync(ct))),
-                Group: "Настройки и помощь"),
+                Section: "Настройки и помощь"),
             new("Помощь", ShowSupport),
             new("Документы", () => ShowDocuments(SelectVpn)),
             new("Открыть бота в Telegram", () => Run("Открываем бота…",

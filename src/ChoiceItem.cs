@@ -9,4 +9,4 @@ public sealed record ChoiceItem(
     string Id,
     string Label,
     IReadOnlyList<string> Options,
-    int InitialIndex) : ScreenItem;
+    int InitialIndex = 0) : ScreenItem;

@@ -139,14 +139,14 @@ public sealed class OpenFluxWorker : IDisposable
             FluxSocks = nativeExit ? null : SocksOutbound(port)
         };
         // This inbound backs ApplicationProxy, with the same port, user and password. UDP is off.
-        connected.ApplicationSocks = new()
+        connected = connected with { ApplicationSocks = new()
         {
             ["tag"] = "application",
             ["protocol"] = "socks",
             ["listen"] = "127.0.0.1",
             ["port"] = ApplicationPort,
             ["settings"] = new JsonObject { ["auth"] = "password", ["udp"] = false, ["accounts"] = new JsonArray(new JsonObject { ["user"] = "velderia", ["pass"] = password }) }
-        };
+        } };
         return connected;
     }
 

@@ -342,6 +342,27 @@ internal sealed class HappRouting
         }
         finally { File.Delete(temp); }
     }
+    /// <summary>Переносит правила и DNS профиля в конфигурацию Xray.</summary>
+    public void Apply(System.Text.Json.Nodes.JsonObject config)
+    {
+        var rules = config["routing"]!["rules"]!.AsArray();
+        // Block rules come first, so a blocked entry wins over a direct or proxied one.
+        foreach (var (kind, tag) in new[] { ("Block", "block"), ("Direct", "direct"), ("Proxy", "velderia") })
+        {
+            AddRule(rules, "ip", Values(kind + "Ip"), tag);
+            AddRule(rules, "domain", Values(kind + "Sites"), tag);
+        }
+        // Only the outbounds that some rule names are added.
+        var outbounds = config["outbounds"]!.AsArray();
+        foreach (var (tag, protocol) in new[] { ("block", "blackhole"), ("direct", "freedom") })
+            if (rules.Any(rule => rule?["outboundTag"]?.GetValue<string>() == tag))
+                outbounds.Add(new System.Text.Json.Nodes.JsonObject { ["tag"] = tag, ["protocol"] = protocol });
+        // The remote resolver replaces the default servers. The domestic one answers only for the
+        // direct sites.
+        if (Resolver("Remote") is { } remote) config["dns"]!["servers"] = new System.Text.Json.Nodes.JsonArray(remote);
+        if (Resolver("Domestic") is { } domestic && Values("DirectSites") is { Length: > 0 } direct)
+            config["dns"]!["servers"]!.AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["address"] = domestic, ["domains"] = Strings(direct) });
+    }
     private string Resolver(string kind)
     {
         // DOH needs an HTTPS URL. DOU needs an IP address, taken from DNSIP first and then Dns.

@@ -1,0 +1,3 @@
+namespace VeldeRia;
+
+public sealed record Heading(string Text) : ScreenItem;

@@ -1,0 +1,3 @@
+namespace VeldeRia;
+
+public sealed record Paragraph(string Text) : ScreenItem;
