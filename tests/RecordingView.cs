@@ -1,4 +1,5 @@
 using VeldeRia.Cli;
+using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
 using VeldeRia.Server;
 
@@ -13,6 +14,15 @@ static class Service
     static readonly Task<WebApplication> Started = StandIn.StartAsync();
 
     public static void Ensure() => Started.Wait();
+
+    static readonly HttpClient Http = new() { BaseAddress = new("https://vpn-service.example/") };
+
+    /// <summary>Marks the payment whose page the view opened last as paid, through the stand-in-only route.</summary>
+    public static void Pay(RecordingView app) =>
+        Http.PostAsync($"stub/payments/{app.Opened[^1].Segments[^1]}/paid", null).Result.EnsureSuccessStatusCode();
+
+    public static void Credit(string email, decimal amount) => Http.PostAsync("stub/referrals/credit",
+        JsonContent.Create(new { email, amount })).Result.EnsureSuccessStatusCode();
 
     public static string NewEmail() => $"user-{Guid.NewGuid():N}@example.ru";
 

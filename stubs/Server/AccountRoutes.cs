@@ -80,15 +80,15 @@ public static class AccountRoutes
             {
                 ["subscription"] = new JsonObject
                 {
-                    ["periods"] = new JsonArray(new JsonObject { ["days"] = 30, ["price"] = 199 }, new JsonObject { ["days"] = 90, ["price"] = 549 })
+                    ["periods"] = new JsonArray(BillingRoutes.RouterPeriods
+                        .Select(period => (JsonNode)new JsonObject { ["days"] = period.Days, ["price"] = period.Price }).ToArray())
                 },
                 ["products"] = new JsonArray(new JsonObject { ["public_name"] = "VeldeRia Router AX3000", ["wifi"] = "Wi-Fi 6", ["price"] = 6990 })
             }
         })));
         app.MapPost("/api/v1/me/trial", (HttpContext http) => Locked(() =>
         {
-            var me = Me(http);
-            if (TermsRefusal(me) is { } refusal) return refusal;
+            var me = Terms(Me(http));
             if (me.TrialUsed || me.Plan is not null) return Fail(409, "Пробный доступ уже использован.");
             me.TrialUsed = true;
             me.Plan = new Plan(null, "trial", "Пробный доступ", DateTimeOffset.UtcNow.AddDays(3), 2);
@@ -105,9 +105,9 @@ public static class AccountRoutes
 
     public static string Text(JsonObject body, string key) => body[key]?.GetValue<string>() ?? "";
 
-    /// <summary>A 403 whose detail names the terms, for an account that has not accepted them yet.</summary>
-    public static IResult? TermsRefusal(Account account) =>
-        account.TermsAccepted ? null : Fail(403, "Примите условия сервиса, чтобы продолжить.");
+    /// <summary>Refuses an account that has not accepted the terms yet with a 403 that names them.</summary>
+    public static Account Terms(Account account) => account.TermsAccepted ? account
+        : throw new Refusal(403, "Примите условия сервиса, чтобы продолжить.");
 
     static IResult? CheckCredentials(Account? owner, string email, string password)
     {

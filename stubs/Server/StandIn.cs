@@ -40,6 +40,8 @@ public static class StandIn
         });
         AccountRoutes.Map(app);
         SubscriptionRoutes.Map(app);
+        BillingRoutes.Map(app);
+        ReferralRoutes.Map(app);
         return app;
     }
 
@@ -63,6 +65,16 @@ public static class StandIn
     /// <summary>Runs the handler under the store's lock, so that requests change state one at a time.</summary>
     public static IResult Locked(Func<IResult> handler)
     {
-        lock (Store.Gate) return handler();
+        lock (Store.Gate)
+        {
+            try { return handler(); }
+            catch (Refusal refusal) { return Fail(refusal.Status, refusal.Message); }
+        }
     }
+}
+
+/// <summary>Thrown inside a handler to answer with a 4xx and a detail.</summary>
+public sealed class Refusal(int status, string detail) : Exception(detail)
+{
+    public int Status { get; } = status;
 }

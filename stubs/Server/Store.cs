@@ -13,10 +13,21 @@ public sealed class Account
     public bool TermsAccepted, TrialUsed;
     public Plan? Plan;
     public string SubscriptionKey = Store.NewKey();
+    public string ReferralCode = "VR" + Store.NewKey()[..8].ToUpperInvariant();
     public readonly List<Device> Devices = [];
+    public int ExtraDevices, ExtraFamilySlots;
+    public decimal Balance, ReferralBalance, ReferralEarned, ReferralSpent;
+    public readonly List<(DateTimeOffset At, string Description, decimal Amount)> Entries = [];
+    public readonly List<Payment> Payments = [];
+    public readonly Dictionary<string, JsonObject> BalanceRequests = [];
+    public bool AutoRenewal;
+    public decimal? AutoRenewalLimit;
+    public DateTimeOffset? RouterExpiresAt;
 
     public bool HasAccess => Plan?.ExpiresAt > DateTimeOffset.UtcNow;
-    public int DeviceLimit => Plan?.DeviceLimit ?? 0;
+    public int DeviceLimit => Plan is null ? 0 : Plan.DeviceLimit + ExtraDevices;
+    /// <summary>The welcome discount holds until the first paid subscription.</summary>
+    public bool WelcomeAvailable => !Payments.Any(payment => payment.Paid && payment.Kind is "tariff" or "renewal");
 
     public JsonObject User() => new()
     {
@@ -31,6 +42,45 @@ public sealed class Account
         ["type"] = plan.Type, ["tariff_id"] = plan.TariffId,
         ["subscription_url"] = $"https://sub.vpn-service.example/sub/{SubscriptionKey}"
     };
+}
+
+public sealed record Tariff(string Id, string Type, string Name, int Days, int? TrafficGb, decimal Price, int DeviceLimit)
+{
+    public JsonObject Json() => new()
+    {
+        ["id"] = Id, ["type"] = Type, ["name"] = Name, ["duration_days"] = Days, ["traffic_gb"] = TrafficGb, ["price"] = Price
+    };
+}
+
+public sealed class Promo(string code, decimal percent, bool active)
+{
+    public string Id { get; } = Store.NewKey();
+    public string Code { get; } = code;
+    public decimal Percent { get; } = percent;
+    public bool IsActive = active;
+    public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
+}
+
+/// <summary>A payment; checkouts and top-ups stay pending until the stand-in-only route pays them.</summary>
+public sealed class Payment(Account account, string kind, decimal amount)
+{
+    public string Id { get; } = Store.NewKey();
+    public Account Account { get; } = account;
+    public string Kind { get; } = kind;
+    public decimal Amount { get; } = amount;
+    public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
+    public bool Paid;
+    public Tariff? Tariff;
+    public int Slots, Days;
+}
+
+public sealed class Gift(Account buyer, Tariff tariff)
+{
+    public Account Buyer { get; } = buyer;
+    public Tariff Tariff { get; } = tariff;
+    public string Code { get; } = "GIFT-" + Store.NewKey()[..12].ToUpperInvariant();
+    public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
+    public bool Redeemed;
 }
 
 public sealed record Plan(string? TariffId, string Type, string Name, DateTimeOffset ExpiresAt, int DeviceLimit);
@@ -62,6 +112,16 @@ public static class Store
         [new() { Email = AdminEmail, Password = AdminPassword, Role = "admin", TermsAccepted = true }];
     public static readonly Dictionary<string, Account> Sessions = [];
     public static readonly Dictionary<string, TelegramTicket> Tickets = [];
+    public static readonly Tariff[] Tariffs =
+    [
+        new("personal-30", "personal", "Личный · 30 дней", 30, null, 299m, 3),
+        new("personal-90", "personal", "Личный · 90 дней", 90, null, 799m, 3),
+        new("family-30", "family", "Семейный · 30 дней", 30, null, 499m, 5),
+        new("traffic-50", "traffic", "50 ГБ трафика", 30, 50, 199.50m, 3)
+    ];
+    public static readonly List<Promo> Promos = [new("WELCOME10", 10m, true), new("SPRING25", 25m, false)];
+    public static readonly List<Payment> Payments = [];
+    public static readonly List<Gift> Gifts = [];
     /// <summary>The edition of the service documents that the config announces.</summary>
     public static string LegalVersion = Environment.GetEnvironmentVariable("VELDERIA_STUB_LEGAL_VERSION") ?? "2026-06-12";
 
