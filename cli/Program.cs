@@ -59,6 +59,7 @@ async void Drain()
     }
 }
 
+loop.Post(flow.Start);
 new Thread(() =>
 {
     while (Console.ReadLine() is { } line)
@@ -69,6 +70,4 @@ new Thread(() =>
         });
     loop.Post(() => { waiting.Enqueue("quit"); Drain(); });
 }) { IsBackground = true }.Start();
-
-loop.Post(flow.Start);
 loop.Run();

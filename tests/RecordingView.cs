@@ -24,6 +24,17 @@ static class Service
     public static void Credit(string email, decimal amount) => Http.PostAsync("stub/referrals/credit",
         JsonContent.Create(new { email, amount })).Result.EnsureSuccessStatusCode();
 
+    /// <summary>Buys the tariff through the flow and pays it.</summary>
+    public static void Buy(RecordingView app, string tariff)
+    {
+        app.Open("Тарифы и промокоды");
+        app.Press(tariff);
+        app.Press("Проверить сумму");
+        app.Press("Перейти к оплате");
+        Pay(app);
+        app.Press("Обновить");
+    }
+
     public static string NewEmail() => $"user-{Guid.NewGuid():N}@example.ru";
 
     /// <summary>Registers an account through the client's own API.</summary>
@@ -118,10 +129,18 @@ sealed class RecordingView : IAccountView, IDisposable
     ActionItem Find(IEnumerable<ActionItem> actions, string text) => actions.FirstOrDefault(action => action.Text == text)
         ?? throw new InvalidOperationException($"No \"{text}\" on {Title}: {string.Join(", ", Texts)}");
 
+    /// <summary>Presses the action without waiting for the flow to finish it.</summary>
+    public void Begin(string text) => On(Find(Items.OfType<ActionItem>(), text).Run);
+
     /// <summary>Runs the action on the flow's thread and waits until the flow is idle again.</summary>
     public void Act(Action action)
     {
         On(action);
+        WaitIdle();
+    }
+
+    public void WaitIdle()
+    {
         var deadline = DateTime.UtcNow.AddSeconds(60);
         while (On(() => busy))
         {
@@ -141,7 +160,7 @@ sealed class RecordingView : IAccountView, IDisposable
         return result.Task.GetAwaiter().GetResult();
     }
 
-    void On(Action action) => On(() => { action(); return 0; });
+    public void On(Action action) => On(() => { action(); return 0; });
 
     public void Render(string title, string? subtitle, IReadOnlyList<ScreenItem> items)
     {

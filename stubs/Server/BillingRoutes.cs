@@ -144,6 +144,7 @@ public static class BillingRoutes
             decimal amount = body["amount"]?.GetValue<decimal>() ?? 0;
             account.ReferralBalance += amount;
             account.ReferralEarned += amount;
+            account.ReferralFriends++;
             return Done();
         }));
     }

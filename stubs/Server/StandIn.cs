@@ -42,6 +42,8 @@ public static class StandIn
         SubscriptionRoutes.Map(app);
         BillingRoutes.Map(app);
         ReferralRoutes.Map(app);
+        FamilyRoutes.Map(app);
+        AdminRoutes.Map(app);
         return app;
     }
 

@@ -23,6 +23,13 @@ public sealed class Account
     public bool AutoRenewal;
     public decimal? AutoRenewalLimit;
     public DateTimeOffset? RouterExpiresAt;
+    /// <summary>Each referral credit stands for one invited friend who paid.</summary>
+    public int ReferralFriends;
+    public readonly Dictionary<string, bool> Notifications = new()
+    {
+        ["subscription_expiry"] = true, ["trial_traffic"] = true, ["payments"] = true, ["family"] = true,
+        ["referrals"] = true, ["withdrawals"] = true, ["devices"] = false, ["news"] = false
+    };
 
     public bool HasAccess => Plan?.ExpiresAt > DateTimeOffset.UtcNow;
     public int DeviceLimit => Plan is null ? 0 : Plan.DeviceLimit + ExtraDevices;
@@ -83,6 +90,24 @@ public sealed class Gift(Account buyer, Tariff tariff)
     public bool Redeemed;
 }
 
+public sealed class Withdrawal(Account account, decimal amount, string method, string destination, string? bank)
+{
+    public string Id { get; } = Store.NewKey();
+    public Account Account { get; } = account;
+    public decimal Amount { get; } = amount;
+    public string Method { get; } = method;
+    public string Destination { get; } = destination;
+    public string? Bank { get; } = bank;
+    public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
+    public string Status = "pending";
+}
+
+/// <summary>A partner programme; the seeded one belongs to the admin.</summary>
+public sealed record PartnerProgram(string Name, string Code, decimal CommissionPercent)
+{
+    public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
+}
+
 public sealed record Plan(string? TariffId, string Type, string Name, DateTimeOffset ExpiresAt, int DeviceLimit);
 
 public sealed class Device(string hwid, string platform)
@@ -122,6 +147,13 @@ public static class Store
     public static readonly List<Promo> Promos = [new("WELCOME10", 10m, true), new("SPRING25", 25m, false)];
     public static readonly List<Payment> Payments = [];
     public static readonly List<Gift> Gifts = [];
+    public static readonly List<Family> Families = [];
+    public static readonly List<Withdrawal> Withdrawals = [];
+    public static readonly Dictionary<string, string> SupportRequests = [];
+    public static readonly List<PartnerProgram> Programs = [new("Блогеры VeldeRia", "BLOG", 25m)];
+    /// <summary>How long a family invitation stays pending.</summary>
+    public static TimeSpan InvitationLifetime = TimeSpan.FromMinutes(
+        double.Parse(Environment.GetEnvironmentVariable("VELDERIA_STUB_INVITATION_MINUTES") ?? "10080"));
     /// <summary>The edition of the service documents that the config announces.</summary>
     public static string LegalVersion = Environment.GetEnvironmentVariable("VELDERIA_STUB_LEGAL_VERSION") ?? "2026-06-12";
 
