@@ -4,12 +4,14 @@ namespace VeldeRia.Cli;
 
 /// <summary>
 /// The console program's VPN engine: drives the Xray core (here its stand-in) through Invoke, and
-/// runs the OpenFlux carrier for a node that carries an OpenFlux profile.
+/// runs the OpenFlux carrier named by the VELDERIA_OPENFLUX setting for a node with an OpenFlux
+/// profile, publishing the carrier's application proxy for the API.
 /// </summary>
 public sealed class XrayEngine : VpnEngine
 {
     readonly object gate = new();
     string? activeName;
+    OpenFluxWorker? worker;
 
     public XrayEngine()
     {
@@ -22,32 +24,61 @@ public sealed class XrayEngine : VpnEngine
     public override async Task ConnectAsync(VpnNode node, CancellationToken ct)
     {
         if (ActiveName is not null) await DisconnectAsync();
+        OpenFluxWorker? carrier = null;
         bool started = false;
         try
         {
+            if (node.OpenFlux is { } profile)
+            {
+                carrier = await OpenFluxWorker.StartAsync(Environment.GetEnvironmentVariable("VELDERIA_OPENFLUX") ?? "", profile, ct);
+                carrier.Stopped += () => CarrierStopped(carrier);
+                node = carrier.Prepare(node);
+            }
             Start(Invoke, node);
             started = true;
-            await VerifyInternetAsync(ct);
-            Volatile.Write(ref activeName, node.Name);
+            if (carrier is not null) SetManagementProxy(carrier.ApplicationProxy);
+            await VerifyInternetAsync(ct, proxy: carrier?.ApplicationProxy);
+            lock (gate) (worker, activeName) = (carrier, node.Name);
         }
         catch
         {
             if (started) Stop(Invoke);
+            if (carrier is not null)
+            {
+                SetManagementProxy(null);
+                carrier.Dispose();
+            }
             throw;
         }
     }
 
     public override Task DisconnectAsync()
     {
+        OpenFluxWorker? carrier;
         lock (gate)
         {
             if (activeName is null) return Task.CompletedTask;
-            activeName = null;
+            (carrier, worker, activeName) = (worker, null, null);
         }
         Stop(Invoke);
+        carrier?.Dispose();
         SetManagementProxy(null);
         NotifyConnectionStopped();
         return Task.CompletedTask;
+    }
+
+    /// <summary>An unexpected carrier exit tears the connection down and reports the loss.</summary>
+    void CarrierStopped(OpenFluxWorker carrier)
+    {
+        lock (gate)
+        {
+            if (worker != carrier) return;
+            (worker, activeName) = (null, null);
+        }
+        Stop(Invoke);
+        carrier.Dispose();
+        SetManagementProxy(null);
+        NotifyConnectionLost("Соединение в ограниченной сети прервано: транспорт OpenFlux остановился.");
     }
 
     protected override string Invoke(string request) => XrayCore.Invoke(request);

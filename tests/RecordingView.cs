@@ -61,13 +61,14 @@ sealed class RecordingView : IAccountView, IDisposable
     readonly string directory = Directory.CreateTempSubdirectory().FullName;
     bool busy;
 
-    public VeldeRiaApi Api { get; } = new();
+    public VeldeRiaApi Api { get; private set; } = null!;
     public XrayEngine Engine { get; } = new();
     public FileSessionStore Session { get; }
     public FileSessionStore Restricted { get; }
     public string DeviceId { get; } = Guid.NewGuid().ToString("N");
     public AccountFlow Flow { get; private set; } = null!;
-    public List<string> Titles { get; } = [];
+    public List<(string Title, IReadOnlyList<ScreenItem> Items)> Screens { get; } = [];
+    public string[] Titles => Screens.Select(screen => screen.Title).ToArray();
     public string? Subtitle { get; private set; }
     public IReadOnlyList<ScreenItem> Items { get; private set; } = [];
     public IReadOnlyList<ActionItem> Navigation { get; private set; } = [];
@@ -75,7 +76,7 @@ sealed class RecordingView : IAccountView, IDisposable
     public List<Uri> Opened { get; } = [];
     public List<string> Copied { get; } = [];
     public bool SupportsNativeShare => false;
-    public string Title => Titles[^1];
+    public string Title => Screens[^1].Title;
     public string? Error => Statuses.LastOrDefault(status => status.IsError).Text;
 
     public RecordingView(string? email = null)
@@ -91,10 +92,12 @@ sealed class RecordingView : IAccountView, IDisposable
         Press("Войти по email");
     }
 
-    /// <summary>Starts a new flow on the same stores and engine, as the program's next start does.</summary>
+    /// <summary>Starts a new flow and API on the same stores and engine, as the program's next start does.</summary>
     public void Start()
     {
         On(() => Flow?.Dispose());
+        Api?.Dispose();
+        Api = new VeldeRiaApi();
         Flow = new AccountFlow(Api, this, Engine, DeviceId, "linux", Session, Restricted);
         Act(Flow.Start);
     }
@@ -149,7 +152,7 @@ sealed class RecordingView : IAccountView, IDisposable
         }
     }
 
-    T On<T>(Func<T> function)
+    public T On<T>(Func<T> function)
     {
         var result = new TaskCompletionSource<T>();
         loop.Post(() =>
@@ -165,7 +168,7 @@ sealed class RecordingView : IAccountView, IDisposable
     public void Render(string title, string? subtitle, IReadOnlyList<ScreenItem> items)
     {
         (Subtitle, Items) = (subtitle, items);
-        Titles.Add(title);
+        Screens.Add((title, items));
         fields.Clear();
         picks.Clear();
     }

@@ -13,6 +13,8 @@ public sealed class Account
     public bool TermsAccepted, TrialUsed;
     public Plan? Plan;
     public string SubscriptionKey = Store.NewKey();
+    /// <summary>The key of the admin's separate OpenFlux subscription.</summary>
+    public string FluxKey = Store.NewKey();
     public string ReferralCode = "VR" + Store.NewKey()[..8].ToUpperInvariant();
     public readonly List<Device> Devices = [];
     public int ExtraDevices, ExtraFamilySlots;

@@ -1,5 +1,6 @@
 // Part of the service stand-in: the subscription as base64 share links with its routing profile,
-// the geo files that profile names, the key's QR code, key replacement and the devices.
+// the geo files that profile names, the key's QR code, key replacement, the devices, and the admin's
+// OpenFlux status and profile for restricted networks.
 using System.Text;
 using System.Text.Json.Nodes;
 using QRCoder;
@@ -10,7 +11,7 @@ namespace VeldeRia.Server;
 public static class SubscriptionRoutes
 {
     /// <summary>Nodes on host names that resolve to this machine; nothing listens on port 9.</summary>
-    static readonly string[] Links =
+    static readonly string[] Nodes =
     [
         "vless://{0}@vpn-service.example:443?type=ws&security=tls&path=%2Fws&sni=vpn-service.example#🇵🇱 Польша",
         "vmess://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(
@@ -18,6 +19,13 @@ public static class SubscriptionRoutes
         "trojan://{0}@updates.example:443?security=tls&type=tcp#🇳🇱 Нидерланды",
         "ss://" + Convert.ToBase64String(Encoding.UTF8.GetBytes("chacha20-ietf-poly1305:{0}")) + "@vpn-service.example:443#🇩🇪 Германия",
         "hysteria2://{0}@vpn-service.example:9?sni=vpn-service.example#🇫🇮 Финляндия"
+    ];
+
+    /// <summary>The OpenFlux subscription: the Swedish vless node over XHTTP that the carrier needs.</summary>
+    static readonly string[] FluxLinks =
+    [
+        "vless://{0}@vpn-service.example:443?type=xhttp&security=tls&path=%2Fflux&mode=packet-up&sni=vpn-service.example#🇸🇪 Швеция · OpenFlux",
+        "trojan://{0}@updates.example:443?security=tls#🇳🇱 Нидерланды · запасной"
     ];
 
     static readonly string Routing = "happ://routing/onadd/" + Convert.ToBase64String(Encoding.UTF8.GetBytes(new JsonObject
@@ -51,6 +59,19 @@ public static class SubscriptionRoutes
                 ["id"] = device.Id, ["device_name"] = "Устройство " + device.Hwid[..Math.Min(6, device.Hwid.Length)],
                 ["platform"] = device.Platform, ["last_seen_at"] = device.LastSeen
             }).ToArray()))));
+        app.MapGet("/api/v1/me/openflux", (HttpContext http) => Locked(() => Json(new JsonObject
+        {
+            ["available"] = Me(http).Role == "admin", ["traffic_used_bytes"] = Me(http).Role == "admin" ? 536870912L : 0
+        })));
+        app.MapPost("/api/v1/me/openflux/profile", (HttpContext http, JsonObject body) => Locked(() => Me(http).Role != "admin"
+            ? Fail(403, "Тестовый режим доступен только администратору.")
+            : Json(new JsonObject
+            {
+                ["expires_at"] = DateTimeOffset.UtcNow.AddDays(1), ["native_exit"] = false,
+                ["secret"] = Store.NewKey(), ["device_id"] = body["device_id"]?.GetValue<string>(),
+                ["specs"] = new JsonObject { ["transport"] = "dns-tunnel", ["domain"] = "t.vpn-service.example" },
+                ["subscription_url"] = $"https://sub.vpn-service.example/sub/{Me(http).FluxKey}"
+            })));
         app.MapDelete("/api/v1/me/devices/{id}", (HttpContext http, string id) => Locked(() =>
             Me(http).Devices.RemoveAll(device => device.Id == id) > 0 ? Done() : Fail(404, "Устройство не найдено.")));
     }
@@ -61,6 +82,8 @@ public static class SubscriptionRoutes
     /// </summary>
     static IResult Download(HttpContext http, string key, bool head)
     {
+        if (Store.Accounts.FirstOrDefault(item => item.FluxKey == key && item.Role == "admin") is { } admin)
+            return head ? Results.Ok() : Links(FluxLinks, admin);
         var account = Store.Accounts.FirstOrDefault(item => item.SubscriptionKey == key);
         if (account is null || !account.HasAccess) return Results.NotFound();
         string hwid = http.Request.Headers["x-hwid"].ToString();
@@ -75,8 +98,9 @@ public static class SubscriptionRoutes
             else account.Devices.Add(new Device(hwid, http.Request.Headers["x-device-os"].ToString()));
         }
         if (head || http.Request.Host.Host == "vpn-service.example") http.Response.Headers["routing"] = Routing;
-        if (head) return Results.Ok();
-        string links = string.Join('\n', Links.Select(link => link.Replace("{0}", account.Id)));
-        return Results.Text(Convert.ToBase64String(Encoding.UTF8.GetBytes(links)), "text/plain");
+        return head ? Results.Ok() : Links(Nodes, account);
     }
+
+    static IResult Links(string[] links, Account account) => Results.Text(Convert.ToBase64String(Encoding.UTF8.GetBytes(
+        string.Join('\n', links.Select(link => link.Replace("{0}", account.Id))))), "text/plain");
 }

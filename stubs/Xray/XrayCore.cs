@@ -3,6 +3,7 @@
 // links into outbounds, checks a config before "running" it, opens its socks inbounds as a direct
 // relay and measures TCP connect delays. The tun device is not rebuilt: its inbound is only recorded.
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 
@@ -11,6 +12,7 @@ namespace Xray;
 public static class XrayCore
 {
     static readonly object Gate = new();
+    static readonly List<Socks5Relay> Inbounds = [];
 
     /// <summary>The tun inbound of the running config, or null when stopped.</summary>
     public static JsonObject? Tun { get; private set; }
@@ -54,14 +56,26 @@ public static class XrayCore
         lock (Gate)
         {
             Stop();
-            Tun = config["inbounds"]!.AsArray().OfType<JsonObject>().FirstOrDefault(inbound => inbound["protocol"]?.GetValue<string>() == "tun");
+            foreach (var inbound in config["inbounds"]!.AsArray().OfType<JsonObject>())
+            {
+                if (inbound["protocol"]?.GetValue<string>() == "tun") Tun = inbound;
+                if (inbound["protocol"]?.GetValue<string>() != "socks") continue;
+                var account = inbound["settings"]?["auth"]?.GetValue<string>() == "password" ? inbound["settings"]!["accounts"]![0] : null;
+                Inbounds.Add(new Socks5Relay(new IPEndPoint(IPAddress.Parse(inbound["listen"]?.GetValue<string>() ?? "127.0.0.1"), inbound["port"]!.GetValue<int>()),
+                    account?["user"]?.GetValue<string>(), account?["pass"]?.GetValue<string>()));
+            }
         }
         return null;
     }
 
     static JsonNode? Stop()
     {
-        lock (Gate) Tun = null;
+        lock (Gate)
+        {
+            Tun = null;
+            Inbounds.ForEach(inbound => inbound.Dispose());
+            Inbounds.Clear();
+        }
         return null;
     }
 
