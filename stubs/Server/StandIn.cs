@@ -44,6 +44,7 @@ public static class StandIn
         ReferralRoutes.Map(app);
         FamilyRoutes.Map(app);
         AdminRoutes.Map(app);
+        UpdateRoutes.Map(app);
         return app;
     }
 

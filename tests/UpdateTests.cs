@@ -5,7 +5,7 @@ using VeldeRia;
 
 namespace VeldeRia.Tests;
 
-public class UpdateManifestTests
+public class UpdateTests
 {
     static byte[] Envelope(string payload, string signedPayload)
     {
@@ -42,5 +42,32 @@ public class UpdateManifestTests
 
         Assert.Throws<CryptographicException>(() =>
             AppUpdates.VerifyManifest(Envelope(Payload("9.0.0"), Payload("0.7.0")), "linux-x64"));
+    }
+
+    [Fact]
+    public async Task ANewerVersionIsDownloadedVerifiedAndAChangedCopyRefused()
+    {
+        Service.Ensure();
+        using var updates = new AppUpdates("linux-x64", AppUpdates.ClientVersion, Directory.CreateTempSubdirectory().FullName);
+        await updates.CheckAsync(manual: true, CancellationToken.None);
+        Assert.True(updates.Ready);
+        Assert.Equal("Обновить до 0.7.0", updates.Message);
+        Assert.Equal("VeldeRia 0.7.0: исправления подключения и оплаты.", updates.Notes);
+        string path = await updates.GetVerifiedPackageAsync(CancellationToken.None);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "downloads", "velderia-linux-x64.pkg")), File.ReadAllBytes(path));
+
+        File.AppendAllText(path, "changed");
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => updates.GetVerifiedPackageAsync(CancellationToken.None));
+        Assert.Equal("Подпись или контрольная сумма обновления неверна.", error.Message);
+    }
+
+    [Fact]
+    public async Task TheSameVersionIsReportedCurrent()
+    {
+        Service.Ensure();
+        using var updates = new AppUpdates("linux-x64", "0.7.0", Directory.CreateTempSubdirectory().FullName);
+        await updates.CheckAsync(manual: true, CancellationToken.None);
+        Assert.False(updates.Available);
+        Assert.Equal("Установлена актуальная версия 0.7.0", updates.Message);
     }
 }
