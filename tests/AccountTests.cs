@@ -76,7 +76,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void MailAndPasswordChangeTogetherOrThePasswordAlone()
+    public async Task MailAndPasswordChangeTogetherOrThePasswordAlone()
     {
         using var app = new RecordingView(Service.NewAccount());
         app.Open("Почта и пароль");
@@ -95,7 +95,7 @@ public class AccountTests
         app.Fill("password", "new-password-2");
         app.Press("Сохранить");
         using var api = new VeldeRiaApi();
-        Assert.Equal(email, api.SignInAsync(email, "new-password-2", CancellationToken.None).Result.User.Email);
+        Assert.Equal(email, (await api.SignInAsync(email, "new-password-2", CancellationToken.None)).User.Email);
     }
 
     [Fact]

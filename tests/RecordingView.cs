@@ -79,7 +79,7 @@ sealed class RecordingView : IAccountView, IDisposable
     public string Title => Screens[^1].Title;
     public string? Error => Statuses.LastOrDefault(status => status.IsError).Text;
 
-    public RecordingView(string? email = null)
+    public RecordingView(string? email = null, string password = Service.Password)
     {
         Service.Ensure();
         Session = new(Path.Combine(directory, "session"));
@@ -88,7 +88,7 @@ sealed class RecordingView : IAccountView, IDisposable
         Start();
         if (email is null) return;
         Fill("email", email);
-        Fill("password", Service.Password);
+        Fill("password", password);
         Press("Войти по email");
     }
 

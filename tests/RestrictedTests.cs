@@ -14,10 +14,7 @@ public class RestrictedTests
     /// <summary>The admin, signed in, connected on the restricted-network screen.</summary>
     static RecordingView Connected()
     {
-        var app = new RecordingView();
-        app.Fill("email", Store.AdminEmail);
-        app.Fill("password", Store.AdminPassword);
-        app.Press("Войти по email");
+        var app = new RecordingView(Store.AdminEmail, Store.AdminPassword);
         app.Open("Обход белых списков");
         Assert.Contains("Трафик тестового режима: 512,00 МБ Отдельный учёт трафика OpenFlux.", app.Texts);
         app.Press("Подключить");

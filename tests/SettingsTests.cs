@@ -75,10 +75,7 @@ public class SettingsTests
     [Fact]
     public void AdminSwitchesAPromoAndSeesProgrammesAndWithdrawals()
     {
-        using var app = new RecordingView();
-        app.Fill("email", Store.AdminEmail);
-        app.Fill("password", Store.AdminPassword);
-        app.Press("Войти по email");
+        using var app = new RecordingView(Store.AdminEmail, Store.AdminPassword);
         app.Open("Управление сервисом");
         app.Press("Промокоды");
         Assert.Equal(["Назад", "Выключить", "Включить"], app.Items.OfType<ActionItem>().Select(action => action.Text));
