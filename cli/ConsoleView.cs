@@ -93,12 +93,9 @@ public sealed class ConsoleView(TextWriter output, UiLoop loop, string directory
 
     public string Read(string id) => fields.GetValueOrDefault(id, "");
 
-    public int SelectedIndex(string id) => picks.TryGetValue(id, out int index) ? index : items switch
-    {
-        _ when items.OfType<ChoiceItem>().FirstOrDefault(choice => choice.Id == id) is { } choice => choice.InitialIndex,
-        _ when items.OfType<ServerList>().FirstOrDefault(list => list.Id == id) is { } list => list.InitialIndex,
-        _ => -1
-    };
+    public int SelectedIndex(string id) => picks.TryGetValue(id, out int index) ? index
+        : items.OfType<ChoiceItem>().FirstOrDefault(choice => choice.Id == id)?.InitialIndex
+          ?? items.OfType<ServerList>().FirstOrDefault(list => list.Id == id)?.InitialIndex ?? -1;
 
     public void Open(Uri url) => output.WriteLine("  Открыть: " + url.AbsoluteUri);
 

@@ -11,31 +11,30 @@ namespace VeldeRia.Server;
 public static class SubscriptionRoutes
 {
     /// <summary>Nodes on host names that resolve to this machine; nothing listens on port 9.</summary>
-    static readonly string[] Nodes =
+    static string[] Nodes(string id) =>
     [
-        "vless://{0}@vpn-service.example:443?type=ws&security=tls&path=%2Fws&sni=vpn-service.example#🇵🇱 Польша",
-        "vmess://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(
-            """{"v":"2","ps":"🇸🇪 Швеция","add":"sub.vpn-service.example","port":"443","id":"{0}","net":"grpc","path":"vpn","tls":"tls"}""")),
-        "trojan://{0}@updates.example:443?security=tls&type=tcp#🇳🇱 Нидерланды",
-        "ss://" + Convert.ToBase64String(Encoding.UTF8.GetBytes("chacha20-ietf-poly1305:{0}")) + "@vpn-service.example:443#🇩🇪 Германия",
-        "hysteria2://{0}@vpn-service.example:9?sni=vpn-service.example#🇫🇮 Финляндия"
+        $"vless://{id}@vpn-service.example:443?type=ws&security=tls&path=%2Fws&sni=vpn-service.example#🇵🇱 Польша",
+        "vmess://" + Base64($$"""{"v":"2","ps":"🇸🇪 Швеция","add":"sub.vpn-service.example","port":"443","id":"{{id}}","net":"grpc","path":"vpn","tls":"tls"}"""),
+        $"trojan://{id}@updates.example:443?security=tls&type=tcp#🇳🇱 Нидерланды",
+        "ss://" + Base64("chacha20-ietf-poly1305:" + id) + "@vpn-service.example:443#🇩🇪 Германия",
+        $"hysteria2://{id}@vpn-service.example:9?sni=vpn-service.example#🇫🇮 Финляндия"
     ];
 
     /// <summary>The OpenFlux subscription: the Swedish vless node over XHTTP that the carrier needs.</summary>
-    static readonly string[] FluxLinks =
+    static string[] FluxLinks(string id) =>
     [
-        "vless://{0}@vpn-service.example:443?type=xhttp&security=tls&path=%2Fflux&mode=packet-up&sni=vpn-service.example#🇸🇪 Швеция · OpenFlux",
-        "trojan://{0}@updates.example:443?security=tls#🇳🇱 Нидерланды · запасной"
+        $"vless://{id}@vpn-service.example:443?type=xhttp&security=tls&path=%2Fflux&mode=packet-up&sni=vpn-service.example#🇸🇪 Швеция · OpenFlux",
+        $"trojan://{id}@updates.example:443?security=tls#🇳🇱 Нидерланды · запасной"
     ];
 
-    static readonly string Routing = "happ://routing/onadd/" + Convert.ToBase64String(Encoding.UTF8.GetBytes(new JsonObject
+    static readonly string Routing = "happ://routing/onadd/" + Base64(new JsonObject
     {
         ["Name"] = "VeldeRia", ["LastUpdated"] = "2026-12-01",
         ["Geoipurl"] = "https://vpn-service.example/routing/geoip.dat",
         ["Geositeurl"] = "https://vpn-service.example/routing/geosite.dat",
         ["ProxySites"] = new JsonArray("geosite:youtube"), ["DirectSites"] = new JsonArray("domain:ru"),
         ["RemoteDNSType"] = "DOH", ["RemoteDNSDomain"] = "https://cloudflare-dns.com/dns-query"
-    }.ToJsonString()));
+    }.ToJsonString());
 
     public static void Map(WebApplication app)
     {
@@ -83,7 +82,7 @@ public static class SubscriptionRoutes
     static IResult Download(HttpContext http, string key, bool head)
     {
         if (Store.Accounts.FirstOrDefault(item => item.FluxKey == key && item.Role == "admin") is { } admin)
-            return head ? Results.Ok() : Links(FluxLinks, admin);
+            return head ? Results.Ok() : Results.Text(Base64(string.Join('\n', FluxLinks(admin.Id))), "text/plain");
         var account = Store.Accounts.FirstOrDefault(item => item.SubscriptionKey == key);
         if (account is null || !account.HasAccess) return Results.NotFound();
         string hwid = http.Request.Headers["x-hwid"].ToString();
@@ -98,9 +97,8 @@ public static class SubscriptionRoutes
             else account.Devices.Add(new Device(hwid, http.Request.Headers["x-device-os"].ToString()));
         }
         if (head || http.Request.Host.Host == "vpn-service.example") http.Response.Headers["routing"] = Routing;
-        return head ? Results.Ok() : Links(Nodes, account);
+        return head ? Results.Ok() : Results.Text(Base64(string.Join('\n', Nodes(account.Id))), "text/plain");
     }
 
-    static IResult Links(string[] links, Account account) => Results.Text(Convert.ToBase64String(Encoding.UTF8.GetBytes(
-        string.Join('\n', links.Select(link => link.Replace("{0}", account.Id))))), "text/plain");
+    static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 }
