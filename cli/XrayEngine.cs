@@ -43,11 +43,7 @@ public sealed class XrayEngine : VpnEngine
         catch
         {
             if (started) Stop(Invoke);
-            if (carrier is not null)
-            {
-                SetManagementProxy(null);
-                carrier.Dispose();
-            }
+            Release(carrier);
             throw;
         }
     }
@@ -61,8 +57,7 @@ public sealed class XrayEngine : VpnEngine
             (carrier, worker, activeName) = (worker, null, null);
         }
         Stop(Invoke);
-        carrier?.Dispose();
-        SetManagementProxy(null);
+        Release(carrier);
         NotifyConnectionStopped();
         return Task.CompletedTask;
     }
@@ -76,9 +71,15 @@ public sealed class XrayEngine : VpnEngine
             (worker, activeName) = (null, null);
         }
         Stop(Invoke);
-        carrier.Dispose();
-        SetManagementProxy(null);
+        Release(carrier);
         NotifyConnectionLost("Соединение в ограниченной сети прервано: транспорт OpenFlux остановился.");
+    }
+
+    /// <summary>Stops the carrier, if any, and takes its proxy back from the API.</summary>
+    void Release(OpenFluxWorker? carrier)
+    {
+        carrier?.Dispose();
+        SetManagementProxy(null);
     }
 
     protected override string Invoke(string request) => XrayCore.Invoke(request);

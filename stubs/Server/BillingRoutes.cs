@@ -126,14 +126,14 @@ public static class BillingRoutes
             var me = Terms(Me(http));
             return Checkout(new Payment(me, "router_subscription", Price(me, RouterPrice(days), Promo(body), welcome: false)) { Days = days });
         }));
-        app.MapGet("/pay/{id}", (string id) => Locked(() => Store.Payments.Find(payment => payment.Id == id) is { } payment
+        app.MapGet("/pay/{id}", (string id) => Locked(() => FindPayment(id) is { } payment
             ? Results.Content($"<!doctype html><title>Оплата VeldeRia</title><p>Платёж {payment.Amount} ₽: "
                 + (payment.Paid ? "оплачен" : "ожидает оплаты") + "</p>", "text/html; charset=utf-8")
             : Results.NotFound()));
         app.MapPost("/stub/payments/{id}/paid", (string id) => Locked(() =>
         {
-            var payment = Store.Payments.Find(payment => payment.Id == id && !payment.Paid)
-                ?? throw new Refusal(404, "Неоплаченный платёж не найден.");
+            var payment = FindPayment(id) is { Paid: false } found ? found
+                : throw new Refusal(404, "Неоплаченный платёж не найден.");
             Apply(payment);
             return Done();
         }));
@@ -201,10 +201,11 @@ public static class BillingRoutes
 
     static IResult Checkout(Payment payment)
     {
-        Store.Payments.Add(payment);
         payment.Account.Payments.Add(payment);
         return Json(new JsonObject { ["id"] = payment.Id, ["payment_url"] = $"https://vpn-service.example/pay/{payment.Id}" });
     }
+
+    static Payment? FindPayment(string id) => Store.Accounts.SelectMany(account => account.Payments).FirstOrDefault(payment => payment.Id == id);
 
     static JsonObject PaidAtOnce(Payment payment)
     {

@@ -147,7 +147,6 @@ public static class Store
         new("traffic-50", "traffic", "50 ГБ трафика", 30, 50, 199.50m, 3)
     ];
     public static readonly List<Promo> Promos = [new("WELCOME10", 10m, true), new("SPRING25", 25m, false)];
-    public static readonly List<Payment> Payments = [];
     public static readonly List<Gift> Gifts = [];
     public static readonly List<Family> Families = [];
     public static readonly List<Withdrawal> Withdrawals = [];
