@@ -16,7 +16,7 @@ public class RestrictedTests
     {
         var app = new RecordingView(Store.AdminEmail, Store.AdminPassword);
         app.Open("Обход белых списков");
-        Assert.Contains("Трафик тестового режима: 512,00 МБ Отдельный учёт трафика OpenFlux.", app.Texts);
+        Assert.Contains("Трафик тестового режима: 0,00 МБ Отдельный учёт трафика OpenFlux.", app.Texts);
         app.Press("Подключить");
         Assert.Equal("VPN подключён", app.Subtitle);
         return app;

@@ -60,7 +60,7 @@ public static class SubscriptionRoutes
             }).ToArray()))));
         app.MapGet("/api/v1/me/openflux", (HttpContext http) => Locked(() => Json(new JsonObject
         {
-            ["available"] = Me(http).Role == "admin", ["traffic_used_bytes"] = Me(http).Role == "admin" ? 536870912L : 0
+            ["available"] = Me(http).Role == "admin", ["traffic_used_bytes"] = 0L
         })));
         app.MapPost("/api/v1/me/openflux/profile", (HttpContext http, JsonObject body) => Locked(() => Me(http).Role != "admin"
             ? Fail(403, "Тестовый режим доступен только администратору.")
