@@ -67,8 +67,9 @@ public sealed class AccountFlow(
             ShowSignIn();
             return;
         }
-        // The restore screen is drawn before the network call, so retry, switching account and
-        // offline connect stay reachable while the API is slow or unreachable.
+        // The restore screen is drawn before the network call, and the call can be cancelled, so
+        // retry, switching account and offline connect stay reachable while the API is slow or
+        // unreachable.
         var restoreItems = new List<ScreenItem>
         {
             new ActionItem("Повторить", Start, Primary: true),
@@ -93,7 +94,7 @@ public sealed class AccountFlow(
                 return;
             }
             await EnterCabinetAsync(ct);
-        });
+        }, canCancel: true);
     }
 
     public void ShowSignIn()

@@ -59,7 +59,7 @@ sealed class RecordingView : IAccountView, IDisposable
     readonly Dictionary<string, string> fields = [];
     readonly Dictionary<string, int> picks = [];
     readonly string directory = Directory.CreateTempSubdirectory().FullName;
-    bool busy;
+    bool busy, cancellable;
 
     public VeldeRiaApi Api { get; private set; } = null!;
     public XrayEngine Engine { get; } = new();
@@ -92,14 +92,17 @@ sealed class RecordingView : IAccountView, IDisposable
         Press("Войти по email");
     }
 
-    /// <summary>Starts a new flow and API on the same stores and engine, as the program's next start does.</summary>
-    public void Start()
+    /// <summary>
+    /// Starts a new flow and API on the same stores and engine, as the program's next start does;
+    /// with cancel, cancels the first action at once where the view is allowed to.
+    /// </summary>
+    public void Start(bool cancel = false)
     {
         On(() => Flow?.Dispose());
         Api?.Dispose();
         Api = new VeldeRiaApi();
         Flow = new AccountFlow(Api, this, Engine, DeviceId, "linux", Session, Restricted);
-        Act(Flow.Start);
+        Act(() => { Flow.Start(); if (cancel && busy && cancellable) Flow.Cancel(); });
     }
 
     public void Fill(string id, string text) => fields[id] = text;
@@ -174,7 +177,7 @@ sealed class RecordingView : IAccountView, IDisposable
     }
 
     public void SetStatus(string text, bool isError) => Statuses.Add((text, isError));
-    public void SetBusy(bool busy, bool allowCancel = false) => this.busy = busy;
+    public void SetBusy(bool busy, bool allowCancel = false) => (this.busy, cancellable) = (busy, allowCancel);
     public void SetNavigation(IReadOnlyList<ActionItem> items) => Navigation = items;
     public void SetActiveNavigation(string title) { }
     public string Read(string id) => fields.GetValueOrDefault(id, "");

@@ -44,10 +44,9 @@ public class RestrictedTests
     {
         using var app = Connected();
         app.Press("Отключить VPN");
-        app.Start();
-        var offline = app.Screens.Last(screen => screen.Title == "Восстановление входа").Items.OfType<ActionItem>().First();
-        Assert.Equal("Подключиться в ограниченной сети", offline.Text);
-        app.Act(offline.Run);
+        app.Start(cancel: true);
+        Assert.Equal(("Действие отменено.", false), app.Statuses[^1]);
+        app.Press("Подключиться в ограниченной сети");
         Assert.Equal(Restricted, app.Engine.ActiveName);
         Assert.Equal("VPN подключён · " + Restricted, app.Subtitle);
     }
