@@ -1315,7 +1315,7 @@ public sealed class AccountFlow(
     {
         // The version and platform lines are prefixed to the body, so the message length limit is
         // 4000 minus this prefix.
-        string context = "Приложение: VeldeRia 0.6.11\nПлатформа: " + platform + "\n\n";
+        string context = "Приложение: VeldeRia " + AppUpdates.ClientVersion + "\nПлатформа: " + platform + "\n\n";
         string? attemptedSubject = null;
         string? attemptedMessage = null;
         // One id per rendered support screen. Reopening the screen starts a new request.
@@ -1846,7 +1846,7 @@ public sealed class AccountFlow(
                 "Изолированный сервис на шведской ноде. Доступность в ограниченной сети зависит от оператора."),
             new ServerList("restricted-server", [new("Швеция · OpenFlux", "Обход белых списков", active, null)], 0, null),
             new InfoCard("Трафик тестового режима", (bytes < 1073741824 ? bytes / 1048576.0 : bytes / 1073741824.0)
-                .ToString("N2", CultureInfo.GetCultureInfo("ru-RU")) + (bytes < 1073741824 ? " МБ" : " ГБ"),
+                .ToString("N2", Ru) + (bytes < 1073741824 ? " МБ" : " ГБ"),
                 "Отдельный учёт трафика OpenFlux."),
             new ActionItem(active ? "Отключить VPN" : "Подключить",
                 active ? () => Run("Отключаем VPN…", async _ => { await vpn.DisconnectAsync(); RenderRestricted(); })

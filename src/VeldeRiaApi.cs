@@ -104,7 +104,7 @@ internal async Task<Profile> ChangeCredentialsAsync(string email,string password
         BaseAddress = Site, Timeout = TimeSpan.FromSeconds(20)
     };
     result.DefaultRequestHeaders.Add("Origin", Site.GetLeftPart(UriPartial.Authority));
-    result.DefaultRequestHeaders.UserAgent.ParseAdd("VeldeRiaClient/0.6.11");
+    result.DefaultRequestHeaders.UserAgent.ParseAdd("VeldeRiaClient/" + AppUpdates.ClientVersion);
     result.DefaultRequestHeaders.Accept.ParseAdd("application/json");
     return result;
     }
@@ -222,7 +222,7 @@ internal async Task<Profile> ChangeCredentialsAsync(string email,string password
                     problem.RootElement.TryGetProperty("detail", out var message) &&
                     message.ValueKind == JsonValueKind.String) detail = message.GetString();
             }
-            throw new VeldeRiaException(detail ?? $"Ошибка сервиса ({(int)response.StatusCode}).",
+            throw new VeldeRiaException(detail ?? $"Ошибка сервиса ({code}).",
                 response.StatusCode);
         }
         // A literal JSON null deserializes to null and counts as an empty response unless
@@ -354,7 +354,7 @@ public Task<Dictionary<string,bool>> UpdateNotificationAsync(string key,
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(TimeSpan.FromSeconds(6));
         using var head = new HttpRequestMessage(HttpMethod.Head, url);
-        head.Headers.UserAgent.ParseAdd("Happ/3.17.4 VeldeRiaClient/0.6.11");
+        head.Headers.UserAgent.ParseAdd("Happ/3.17.4 VeldeRiaClient/" + AppUpdates.ClientVersion);
         head.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("text/plain"));
         head.Headers.Add("x-hwid", deviceId);
         head.Headers.Add("x-device-os", platform);

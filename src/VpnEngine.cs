@@ -140,7 +140,7 @@ public abstract class VpnEngine
         // blocking and system DNS are left out.
         if (androidFd is null)
         {
-            service["gateway"] = new JsonArray("172.31.255.1/30", "fd32:ef78:4eda::1/126");
+            service["gateway"] = new JsonArray($"{Ipv4}/30", $"{Ipv6}/126");
             // Two /1 halves per family together cover the whole address space and are more
             // specific than a /0 default route, so they win without replacing it.
             service["autoSystemRoutingTable"] = new JsonArray(
