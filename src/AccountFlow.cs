@@ -562,8 +562,7 @@ public sealed class AccountFlow(
                     // family subscription.
                     await api.AcceptInvitationAsync(Invitation.ParseToken(invitation), ct);
                     familyRole = "member";
-                    var data = await api.GetProfileAsync(ct);
-                    profile = data;
+                    profile = await api.GetProfileAsync(ct);
                     ShowHome();
                     view.SetStatus("Вы присоединились к семье.", isError: false);
                 });
@@ -1222,8 +1221,7 @@ public sealed class AccountFlow(
 
     void ShowRouterCheckout(int days)
     {
-        int capturedDays = days;
-        Render("Подписка для роутера", $"{capturedDays} дней", [
+        Render("Подписка для роутера", $"{days} дней", [
             new Field("promo", "Промокод", "Необязательно", maxLength: 64),
             new ActionItem("Проверить стоимость", () =>
             {
@@ -1232,11 +1230,11 @@ public sealed class AccountFlow(
                 {
                     // The promo is escaped for the query. The quote receives an empty value, while
                     // checkout gets null for a blank code.
-                    var quote = await api.AccountDataAsync($"router-subscription/quote?duration_days={capturedDays}&promo_code={Segment(promo)}", ct);
-                    Confirm("Подписка для роутера", Join(capturedDays + " дней", Money(AccountJson.Number(quote, "final_amount"))), "Перейти к оплате",
+                    var quote = await api.AccountDataAsync($"router-subscription/quote?duration_days={days}&promo_code={Segment(promo)}", ct);
+                    Confirm("Подписка для роутера", Join(days + " дней", Money(AccountJson.Number(quote, "final_amount"))), "Перейти к оплате",
                         () => Run("Создаём платёж…", ct => CreatePaymentAsync("router-subscription/checkout",
-                            new JsonObject { ["duration_days"] = capturedDays, ["promo_code"] = EmptyAsNull(promo) },
-                            LoadRouter, () => ShowRouterCheckout(capturedDays), ct)), () => ShowRouterCheckout(capturedDays));
+                            new JsonObject { ["duration_days"] = days, ["promo_code"] = EmptyAsNull(promo) },
+                            LoadRouter, () => ShowRouterCheckout(days), ct)), () => ShowRouterCheckout(days));
                 });
             })
             { Primary = true },

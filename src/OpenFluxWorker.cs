@@ -125,7 +125,7 @@ public sealed class OpenFluxWorker : IDisposable
 
     public VpnNode Prepare(VpnNode node)
     {
-        JsonObject directOutbound = node.Outbound.DeepClone()!.AsObject();
+        JsonObject directOutbound = node.Outbound.DeepClone().AsObject();
         // Without a native exit the node keeps its own outbound, which must carry XHTTP settings.
         if (!nativeExit && directOutbound["streamSettings"]?["xhttpSettings"] is not JsonObject)
             throw new VeldeRiaException("Для этого транспорта нужен сервер XHTTP.");

@@ -374,7 +374,7 @@ internal sealed class HappRouting
             _ => null,
         };
     }
-    private static System.Text.Json.Nodes.JsonArray Strings(string[] values) => new(values.Select(value => (System.Text.Json.Nodes.JsonNode)System.Text.Json.Nodes.JsonValue.Create(value)).ToArray());
+    private static System.Text.Json.Nodes.JsonArray Strings(string[] values) => new(values.Select(value => System.Text.Json.Nodes.JsonValue.Create(value)).ToArray());
     private static void AddRule(System.Text.Json.Nodes.JsonArray rules, string key, string[] values, string tag)
     {
         if (values.Length == 0) return;
