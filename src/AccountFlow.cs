@@ -813,10 +813,10 @@ public sealed class AccountFlow(
                                 () => Run("Удаляем запись…", async ct =>
                                 {
                                     await api.ChangeAccountAsync($"family/invitations/{Segment(id)}/record", HttpMethod.Delete, null, ct);
-                                    Family? refreshedHistory = await api.GetFamilyAsync(ct);
+                                    Family? refreshedFamily = await api.GetFamilyAsync(ct);
                                     // The history is re-read after deletion, so a user who lost
                                     // the owner role does not land on an owner-only screen.
-                                    if (refreshedHistory?.Role != "owner") ShowFamily(refreshedHistory);
+                                    if (refreshedFamily?.Role != "owner") ShowFamily(refreshedFamily);
                                     else Render("Запись удалена", name, [new ActionItem("К приглашениям", LoadFamilyInvitations) { Primary = true }]);
                                 }), LoadFamilyInvitations)));
                 }
@@ -1082,8 +1082,8 @@ public sealed class AccountFlow(
     {
         var tariffs = await api.GetTariffsAsync(ct);
         var items = tariffs.Select(tariff => new ActionItem(tariff.Label, () =>
-            Confirm("Купить подарок?", tariff.Label, "Перейти к оплате", () => Run("Создаём платёж…", ct2 =>
-            CreatePaymentAsync("checkout", new JsonObject { ["tariff_id"] = tariff.Id, ["product_type"] = "gift" }, LoadGifts, LoadGiftTariffs, ct2)),
+            Confirm("Купить подарок?", tariff.Label, "Перейти к оплате", () => Run("Создаём платёж…", inner =>
+            CreatePaymentAsync("checkout", new JsonObject { ["tariff_id"] = tariff.Id, ["product_type"] = "gift" }, LoadGifts, LoadGiftTariffs, inner)),
             LoadGiftTariffs))).ToList();
         items.Add(new ActionItem("Назад", LoadGifts));
         Render("Тариф подарка", null, items);
@@ -1200,7 +1200,7 @@ public sealed class AccountFlow(
     void LoadRouter() => Run("Загружаем данные роутера…", async ct =>
     {
         var current = await api.AccountDataAsync("router-subscription", ct);
-        var master = AccountJson.Part(await api.PublicConfigAsync(ct), "router_catalog");
+        var catalog = AccountJson.Part(await api.PublicConfigAsync(ct), "router_catalog");
         var items = new List<ScreenItem>();
         if (current.ValueKind == JsonValueKind.Object)
         {
@@ -1209,11 +1209,11 @@ public sealed class AccountFlow(
                 AccountJson.Text(current, "traffic_used_gb") is { } traffic ? traffic + " ГБ" : null)));
         }
         // Only periods with a numeric day count are offered, and the fraction is dropped.
-        foreach (var period in AccountJson.Rows(AccountJson.Part(AccountJson.Part(master, "subscription"), "periods")))
+        foreach (var period in AccountJson.Rows(AccountJson.Part(AccountJson.Part(catalog, "subscription"), "periods")))
             if (AccountJson.Number(period, "days") is { } days)
                 items.Add(new ActionItem($"{days:0} дней · {Money(AccountJson.Number(period, "price"))}", () => ShowRouterCheckout((int)days)));
         items.Add(new Heading("Роутеры под заказ"));
-        foreach (var product in AccountJson.Rows(AccountJson.Part(master, "products")))
+        foreach (var product in AccountJson.Rows(AccountJson.Part(catalog, "products")))
             items.Add(new Paragraph(Join(AccountJson.Text(product, "public_name"), AccountJson.Text(product, "wifi"), Money(AccountJson.Number(product, "price")))));
         items.Add(new ActionItem("Связаться с поддержкой", ShowSupport));
         Render("VPN для роутера", null, items);
@@ -1385,10 +1385,10 @@ public sealed class AccountFlow(
         AccountJson.Text(trial, "days") is { } days ? "Срок в днях: " + days : null,
         AccountJson.Flag(trial, "unlimited_traffic") ? "Без ограничения трафика" : AccountJson.Text(trial, "traffic_gb") is { } traffic ? traffic + " ГБ" : null);
 
-    void ShowSlots(bool familyMember)
+    void ShowSlots(bool familySlots)
     {
-        Action back = familyMember ? LoadFamily : LoadDevices;
-        Render(familyMember ? "Места в семье" : "Места для устройств", null, new ScreenItem[]
+        Action back = familySlots ? LoadFamily : LoadDevices;
+        Render(familySlots ? "Места в семье" : "Места для устройств", null, new ScreenItem[]
         {
             new ChoiceItem("slots", "Количество мест", ["1", "2", "3"]),
             new Field("promo", "Промокод", "Необязательно", maxLength: 64),
@@ -1398,19 +1398,19 @@ public sealed class AccountFlow(
                 // count.
                 int count = view.SelectedIndex("slots") + 1;
                 string promo = view.Read("promo").Trim();
-                string route = familyMember ? "family-slots" : "device-limit";
+                string route = familySlots ? "family-slots" : "device-limit";
                 Run("Получаем стоимость…", async ct =>
                 {
                     // Device slots are quoted and bought for the current user only, marked by
                     // scope=me in both the quote and the checkout.
-                    var quote = await api.AccountDataAsync($"{route}/quote?slots={count}{(familyMember ? "" : "&scope=me")}&promo_code={Segment(promo)}", ct);
+                    var quote = await api.AccountDataAsync($"{route}/quote?slots={count}{(familySlots ? "" : "&scope=me")}&promo_code={Segment(promo)}", ct);
                     Confirm("Добавить места?", Join("Количество: " + count, Money(AccountJson.Number(quote, "final_amount"))), "Перейти к оплате",
                         () => Run("Создаём платёж…", async ct =>
                         {
                             var body = new JsonObject { ["slots"] = count, ["promo_code"] = EmptyAsNull(promo) };
-                            if (!familyMember) body["scope"] = "me";
-                            await CreatePaymentAsync(route + "/checkout", body, back, () => ShowSlots(familyMember), ct);
-                        }), () => ShowSlots(familyMember));
+                            if (!familySlots) body["scope"] = "me";
+                            await CreatePaymentAsync(route + "/checkout", body, back, () => ShowSlots(familySlots), ct);
+                        }), () => ShowSlots(familySlots));
                 });
             })
             { Primary = true },
@@ -1785,12 +1785,12 @@ public sealed class AccountFlow(
     {
         var pref = AccountJson.Part(data, "notification_preferences");
         var items = new List<ScreenItem> { new Paragraph("Начисления и изменения статусов выплат приходят в Telegram. Для получения сообщений Telegram должен быть привязан к аккаунту.") };
-        foreach (var option in new[] { ("referrals", "Начисления за приглашённых"), ("withdrawals", "Статусы выплат") })
+        foreach (var option in new (string Key, string Title)[] { ("referrals", "Начисления за приглашённых"), ("withdrawals", "Статусы выплат") })
         {
             // A missing preference, or any value other than false, counts as enabled.
-            bool enabled = pref.ValueKind != JsonValueKind.Object || !pref.TryGetProperty(option.Item1, out var value) || value.ValueKind != JsonValueKind.False;
-            items.Add(new ActionItem(option.Item2 + (enabled ? " · Включены" : " · Выключены"), () => Run("Сохраняем настройку…", async ct =>
-            { await api.UpdateNotificationAsync(option.Item1, !enabled, ct); ShowReferralNotifications(await ReadReferralsAsync(ct)); })));
+            bool enabled = pref.ValueKind != JsonValueKind.Object || !pref.TryGetProperty(option.Key, out var value) || value.ValueKind != JsonValueKind.False;
+            items.Add(new ActionItem(option.Title + (enabled ? " · Включены" : " · Выключены"), () => Run("Сохраняем настройку…", async ct =>
+            { await api.UpdateNotificationAsync(option.Key, !enabled, ct); ShowReferralNotifications(await ReadReferralsAsync(ct)); })));
         }
         ReferralBack(items, data);
         Render("Уведомления рефералов", null, items);
