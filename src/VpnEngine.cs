@@ -224,18 +224,18 @@ public abstract class VpnEngine
         if (node.FluxSocks is { } fluxSocks)
         {
             config["outbounds"]!.AsArray().Add(fluxSocks.DeepClone());
-            var client = clientOutbound["streamSettings"] as JsonObject ?? [];
+            var streamSettings = clientOutbound["streamSettings"] as JsonObject ?? [];
             // An existing streamSettings is already a child of clientOutbound, and
             // System.Text.Json refuses to assign a node that has a parent, so only a fresh object
             // is assigned as is.
-            clientOutbound["streamSettings"] = client.Parent is null ? client : client.DeepClone();
-            client = clientOutbound["streamSettings"]!.AsObject();
-            SetCarrier(client);
+            clientOutbound["streamSettings"] = streamSettings.Parent is null ? streamSettings : streamSettings.DeepClone();
+            streamSettings = clientOutbound["streamSettings"]!.AsObject();
+            SetCarrier(streamSettings);
             // OpenFlux stores one carrier in both halves of an XHTTP packet-up
             // download. Every nested object needs the same dialer route.
             foreach (var nested in new JsonNode?[]
-                     { client["xhttpSettings"]?["downloadSettings"],
-                       client["xhttpSettings"]?["extra"]?["downloadSettings"] })
+                     { streamSettings["xhttpSettings"]?["downloadSettings"],
+                       streamSettings["xhttpSettings"]?["extra"]?["downloadSettings"] })
                 if (nested is JsonObject downloadSettings) SetCarrier(downloadSettings);
         }
         if (node.ApplicationSocks is { } applicationSocks)
